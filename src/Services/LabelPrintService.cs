@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TurbineLabeler.Models;
+using TurbineLabeler.Interfaces;
+using System.Drawing.Printing;
+using ZXing;
+using ZXing.Common;
+using System.ComponentModel;
+using log4net;
+
+namespace TurbineLabeler.Services {
+    /// <summary>
+    /// Collects labels in memory and prints everything pending in one batch on a background thread.
+    /// </summary>
+    public class LabelPrintService : ILabelPrintService {
+        private static readonly ILog _log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+        private List<TurbineLabel> _pending = new List<TurbineLabel>();
+
+        public event EventHandler<LabeledEventArgs> Labeled;
+
+        /// <summary>
+        /// The handler is copied to a local first so an unsubscribe between the null check and the
+        /// call cannot cause a null reference.
+        /// </summary>
+        protected virtual void OnLabeled(LabeledEventArgs e) {
+            EventHandler<LabeledEventArgs> handler = Labeled;
+            if (handler != null)
+                handler(this, e);
+        }
+
+
+        // This receives the list of labels and stores them in a memory stack
+        public void Enqueue(List<TurbineLabel> labels) {
+            foreach(TurbineLabel label in labels) {
+                _pending.Add(label);
+            }
+            _log.DebugFormat("Enqueuing labels to print. Pending label count: {0}", _pending.Count());
+        }
+
+        // Uses the BackgroundWorker pattern to print/spool the labels
+        public void Print() {
+            System.ComponentModel.BackgroundWorker _backgroundWorker;
+
+            _backgroundWorker = new System.ComponentModel.BackgroundWorker();
+            _backgroundWorker.WorkerSupportsCancellation = false;
+            _backgroundWorker.WorkerReportsProgress = false;
+
+            _log.DebugFormat("Starting the print process, loading the print configuration");
+            // Load the printing configuration XML with the templates and printers
+            Printing printing = Printing.Load(ConfigurationService.PrintingConfig);
+            _log.DebugFormat(String.Format("Loaded printing configuration file with printers: {0}", printing.Printers));
+
+            // Once the label has been spooled, handle how the spooling went if needed
+            _backgroundWorker.RunWorkerCompleted += (object obj, RunWorkerCompletedEventArgs ej) => {
+                // Labels leave the pending list only after a run completes without error, so
+                // failed ones are retried by the next Print.
+                if (ej.Cancelled == false && ej.Error == null) {
+                    List<TurbineLabel> printed = ej.Result as List<TurbineLabel>;
+                    OnLabeled(new LabeledEventArgs() { Labels = printed });
+                    // Only the labels snapshotted at the start of the run are removed; labels
+                    // enqueued meanwhile stay pending.
+                    foreach (TurbineLabel label in printed) {
+                        _log.DebugFormat("Labels printed for '{0}'", label.LabelId);
+                        _pending.Remove(label);                 
+                    }
+                }
+
+                if(ej.Error != null) {
+                    _log.DebugFormat("Error while printing jobs");
+                }
+            };
+
+            // Once the background worker has started, spool the next label
+            _backgroundWorker.DoWork += (object obj, DoWorkEventArgs ej) => {
+                // A snapshot is taken so the pending list can change while this batch prints.
+                List<TurbineLabel> batch = _pending.ToList();
+                _log.DebugFormat("Should print {0} labels", batch.Count);
+                if(batch.Count > 0) {
+                    // Spool the label
+                    _log.DebugFormat("Starting to print the label list of {0} labels", batch.Count);
+                    // Printer and template are chosen from the first label only, so a mixed batch
+                    // prints every label with the first label's type settings.
+                    Queue spooler = SelectPrinter(printing, batch.First());
+                    _log.DebugFormat("Found printer queue?: " + spooler.Id);
+                    if(spooler != null) {
+                        _log.DebugFormat("Printer was found, sending document to print");
+                        Template template = SelectTemplate(printing, batch.First());
+                        using(LabelPrintDocument printDoc = new LabelPrintDocument(batch, spooler.Printer, template)) {
+                            _log.DebugFormat("Document created to print: " + printDoc.DocumentName);
+                            printDoc.Print();
+                        }
+                    }                    
+                }
+                else {
+                    _log.DebugFormat("No labels to print");
+                }
+                
+                // Pass the spooled label to the result
+                ej.Result = batch;
+            };
+            // Start the background worker
+            _backgroundWorker.RunWorkerAsync();
+        }
+
+        // Select the template that the current print job is looking for
+        private Template SelectTemplate(Printing printing, TurbineLabel label) {
+            Template selected = null;
+
+            _log.DebugFormat("Selecting template using label type: " + label.LabelType);
+
+            // Default Template
+            selected = printing.Templates.FirstOrDefault(t => t.Name == label.LabelType);
+            if (selected == null) {
+                selected = printing.Templates.FirstOrDefault();
+            }
+
+            return selected;
+        }
+
+        // Select the printer queue that the current print job is looking for
+        private Queue SelectPrinter(Printing printing, TurbineLabel label) {
+            Queue selected = null;
+
+            _log.DebugFormat("Selecting queue using label type: " + label.LabelType);
+
+            // Default Queue
+            selected = printing.Queues.FirstOrDefault(q => q.Type == label.LabelType);
+            if (selected == null) {
+                selected = printing.Queues.FirstOrDefault();
+            }
+
+            return selected;
+        }
+
+    }
+}

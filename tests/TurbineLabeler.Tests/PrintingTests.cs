@@ -109,7 +109,7 @@ namespace TurbineLabeler.Tests
         [Fact]
         public void PrintServiceRaisesLabeledAndSendsTheJobToTheLabelPrinter()
         {
-            int before = PrinterJobs();
+            string[] before = PrinterJobs();
             var service = new LabelPrintService();
             var printed = new ManualResetEventSlim();
             List<TurbineLabel> labeled = null;
@@ -121,16 +121,16 @@ namespace TurbineLabeler.Tests
 
             Assert.True(printed.Wait(TimeSpan.FromSeconds(30)));
             Assert.Equal(labels, labeled);
-            Assert.Equal(before + 1, PrinterJobs());
+            Assert.Single(PrinterJobs().Except(before));
         }
 
-        // Counts the LabelPrinter queue's jobs, done ones included.
-        private static int PrinterJobs()
+        // The ids of the LabelPrinter queue's jobs, done ones included.
+        private static string[] PrinterJobs()
         {
             var lpstat = Process.Start(new ProcessStartInfo("lpstat", "-W all -o LabelPrinter") { RedirectStandardOutput = true, UseShellExecute = false });
             string output = lpstat.StandardOutput.ReadToEnd();
             lpstat.WaitForExit();
-            return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+            return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(' ')[0]).ToArray();
         }
     }
 }

@@ -36,8 +36,8 @@ namespace Cognex.DataMan.SDK
             Port = port;
         }
 
-        public IPAddress Address { get; private set; }
-        public int Port { get; private set; }
+        internal IPAddress Address { get; private set; }
+        internal int Port { get; private set; }
     }
 
     public class DataManSystem : IDisposable
@@ -59,7 +59,6 @@ namespace Cognex.DataMan.SDK
         public int DefaultTimeout { get; set; }
         public ConnectionState State { get; private set; }
         public Encoding Encoding { get; private set; }
-        public ResultTypes ResultTypes { get; private set; }
 
         /// <summary>
         /// Opens the TCP connection; a refused or timed-out connection throws and leaves the
@@ -98,7 +97,7 @@ namespace Cognex.DataMan.SDK
 
         public void SetResultTypes(ResultTypes types)
         {
-            ResultTypes = types;
+            // The stand-in's reader only ever sends read strings, so there is nothing to set.
         }
 
         public void SendCommand(string command)

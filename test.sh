@@ -14,8 +14,8 @@ if [ -n "$missing" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 
-pgrep -x cupsd >/dev/null || cupsd
-until lpstat -r >/dev/null 2>&1; do sleep 1; done
+lpstat -r | grep -q "scheduler is running" || cupsd
+until lpstat -r | grep -q "scheduler is running"; do sleep 1; done
 lpstat -p LabelPrinter >/dev/null 2>&1 || lpadmin -p LabelPrinter -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 
 dotnet build stubs/TurbineApi -v q -nologo

@@ -486,15 +486,20 @@ namespace TurbineLabeler
                 return;
             }
 
-            // Ignore a re-read of a job already in the recent-scan list.
-            if (this.JobsScanned.Contains(job_barcode))
+            // Reads from the scanner and typed scans can arrive on different threads at once, so
+            // the check and the add are made under one lock.
+            lock (this.JobsScanned)
             {
-                return;
-            }
+                // Ignore a re-read of a job already in the recent-scan list.
+                if (this.JobsScanned.Contains(job_barcode))
+                {
+                    return;
+                }
 
-            // The job is added before the server call so a second read arriving during the request
-            // is ignored. Both failure paths remove it again so the operator can retry.
-            this.AddToJobsScannedList(job_barcode);
+                // The job is added before the server call so a second read arriving during the
+                // request is ignored. Both failure paths remove it again so the operator can retry.
+                this.AddToJobsScannedList(job_barcode);
+            }
 
             // Give the operator audio feedback the moment a job card is read.
             this.PlaySound("scan-success");
@@ -526,7 +531,10 @@ namespace TurbineLabeler
             {
                 // Removed here because Turbine never confirmed the job, so a re-scan of the same
                 // card must not be swallowed as a duplicate.
-                this.JobsScanned.Remove(job_barcode);
+                lock (this.JobsScanned)
+                {
+                    this.JobsScanned.Remove(job_barcode);
+                }
                 this.PlaySound("scan-fail");
                 this.Dispatcher.Invoke(() => this.DisplayStatusMessage(string.Format("Error confirming job {0} with Turbine. Please re-scan or check the network.", job_barcode)));
                 return;
@@ -578,7 +586,10 @@ namespace TurbineLabeler
                 // Scan rejected. Drop it from the recent-scan list so the same card can be
                 // re-scanned, play the fail tone, and show the server's reason (or a generic
                 // fallback when it didn't give one) to the operator.
-                this.JobsScanned.Remove(job_barcode);
+                lock (this.JobsScanned)
+                {
+                    this.JobsScanned.Remove(job_barcode);
+                }
                 this.PlaySound("job-fail");
                 // An empty or whitespace message from the server falls back to a generic text
                 // naming the job.
@@ -638,7 +649,7 @@ namespace TurbineLabeler
             string label_type = "Jobs";
 
             // Runs on a timer thread. The flag stops a tick from starting a second print while one
-            // is still in progress, and it is cleared once the UI work has finished.
+            // is still in progress; PrintLabels clears it once the fetched labels are handed on.
             if (PollRunning == false)
             {
                 PollRunning = true;
@@ -652,9 +663,11 @@ namespace TurbineLabeler
                     {
                         this.PrintLabels(this.LabelTypeField.Text, this.LabelIdField.Text);
                     }
+                    else
+                    {
+                        PollRunning = false;
+                    }
                 });
-                PollRunning = false;
-                _log.DebugFormat("Poll no longer running.");
             }
         }
         #endregion
@@ -704,6 +717,9 @@ namespace TurbineLabeler
                     _log.DebugFormat("Error while retrieving labels to print.");
                 }
 
+                PollRunning = false;
+                _log.DebugFormat("Poll no longer running.");
+
                 // Print runs whether or not labels were enqueued, including after an error.
                 _labeler.Print();
             };
@@ -711,15 +727,11 @@ namespace TurbineLabeler
             // application background task
             bg_worker.DoWork += delegate (object obj, DoWorkEventArgs ej)
             {
-                this.Dispatcher.Invoke(() =>
-                {
-                    _log.DebugFormat("Start pulling open labels.");
-                    _log.DebugFormat("Start pulling open labels for {0} {1}", label_type_field, label_id_field);
+                _log.DebugFormat("Start pulling open labels.");
+                _log.DebugFormat("Start pulling open labels for {0} {1}", label_type_field, label_id_field);
 
-                    // pull the open labels for the selected type
-                    ej.Result = _service.GetOpenLabels(label_id_field, label_type_field, OperatorId);
-                });
-
+                // pull the open labels for the selected type
+                ej.Result = _service.GetOpenLabels(label_id_field, label_type_field, OperatorId);
             };
 
             // run async task

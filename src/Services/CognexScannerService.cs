@@ -65,6 +65,10 @@ namespace TurbineLabeler.Services
             try
             {
                 _log.DebugFormat("Connecting to mounted scanner with ip address {0} and port {1}", ip_address, port);
+                // An earlier attempt's collector and system are released before new ones replace
+                // them.
+                _results?.Dispose();
+                _system?.Dispose();
                 _connector = new EthSystemConnector(ip_address, port);
                 _system = new DataManSystem(_connector);
                 // Commands sent to the reader wait at most 5000 ms before failing.

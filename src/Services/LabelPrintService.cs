@@ -33,10 +33,12 @@ namespace TurbineLabeler.Services {
 
         // This receives the list of labels and stores them in a memory stack
         public void Enqueue(List<TurbineLabel> labels) {
-            foreach(TurbineLabel label in labels) {
-                _pending.Add(label);
+            lock (_pending) {
+                foreach(TurbineLabel label in labels) {
+                    _pending.Add(label);
+                }
+                _log.DebugFormat("Enqueuing labels to print. Pending label count: {0}", _pending.Count());
             }
-            _log.DebugFormat("Enqueuing labels to print. Pending label count: {0}", _pending.Count());
         }
 
         // Uses the BackgroundWorker pattern to print/spool the labels
@@ -51,31 +53,36 @@ namespace TurbineLabeler.Services {
             // Load the printing configuration XML with the templates and printers
             Printing printing = Printing.Load(ConfigurationService.PrintingConfig);
             _log.DebugFormat(String.Format("Loaded printing configuration file with printers: {0}", printing.Printers));
+            // The labels this run takes from the pending list
+            List<TurbineLabel> batch = new List<TurbineLabel>();
 
             // Once the label has been spooled, handle how the spooling went if needed
             _backgroundWorker.RunWorkerCompleted += (object obj, RunWorkerCompletedEventArgs ej) => {
-                // Labels leave the pending list only after a run completes without error, so
-                // failed ones are retried by the next Print.
+                // Labels leave the pending list when a run takes them, so a second Print does not
+                // print them again; a failed run puts them back, so they are retried by the next Print.
                 if (ej.Cancelled == false && ej.Error == null) {
                     List<TurbineLabel> printed = ej.Result as List<TurbineLabel>;
                     OnLabeled(new LabeledEventArgs() { Labels = printed });
-                    // Only the labels snapshotted at the start of the run are removed; labels
-                    // enqueued meanwhile stay pending.
                     foreach (TurbineLabel label in printed) {
                         _log.DebugFormat("Labels printed for '{0}'", label.LabelId);
-                        _pending.Remove(label);                 
                     }
                 }
 
                 if(ej.Error != null) {
-                    _log.DebugFormat("Error while printing jobs");
+                    _log.ErrorFormat("Error while printing jobs: {0}", ej.Error);
+                    lock (_pending) {
+                        _pending.InsertRange(0, batch);
+                    }
                 }
             };
 
             // Once the background worker has started, spool the next label
             _backgroundWorker.DoWork += (object obj, DoWorkEventArgs ej) => {
-                // A snapshot is taken so the pending list can change while this batch prints.
-                List<TurbineLabel> batch = _pending.ToList();
+                // The pending labels are taken as this run's batch, so the list can change while it prints.
+                lock (_pending) {
+                    batch.AddRange(_pending);
+                    _pending.Clear();
+                }
                 _log.DebugFormat("Should print {0} labels", batch.Count);
                 if(batch.Count > 0) {
                     // Spool the label
@@ -83,7 +90,7 @@ namespace TurbineLabeler.Services {
                     // Printer and template are chosen from the first label only, so a mixed batch
                     // prints every label with the first label's type settings.
                     Queue spooler = SelectPrinter(printing, batch.First());
-                    _log.DebugFormat("Found printer queue?: " + spooler.Id);
+                    _log.DebugFormat("Found printer queue?: " + spooler?.Id);
                     if(spooler != null) {
                         _log.DebugFormat("Printer was found, sending document to print");
                         Template template = SelectTemplate(printing, batch.First());

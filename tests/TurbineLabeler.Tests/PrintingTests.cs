@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -6,7 +7,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using TurbineLabeler.Models;
 using TurbineLabeler.Services;
 using Xunit;
@@ -111,16 +111,18 @@ namespace TurbineLabeler.Tests
         {
             string[] before = PrinterJobs();
             var service = new LabelPrintService();
-            var printed = new ManualResetEventSlim();
-            List<TurbineLabel> labeled = null;
-            service.Labeled += (sender, e) => { labeled = e.Labels; printed.Set(); };
+            var runs = new BlockingCollection<List<TurbineLabel>>();
+            service.Labeled += (sender, e) => runs.Add(e.Labels);
             List<TurbineLabel> labels = Jobs("J200", "J201");
 
             service.Enqueue(labels);
             service.Print();
+            // A second Print while the first still runs finds nothing left to print.
+            service.Print();
 
-            Assert.True(printed.Wait(TimeSpan.FromSeconds(30)));
-            Assert.Equal(labels, labeled);
+            Assert.True(runs.TryTake(out List<TurbineLabel> first, TimeSpan.FromSeconds(30)));
+            Assert.True(runs.TryTake(out List<TurbineLabel> second, TimeSpan.FromSeconds(30)));
+            Assert.Equal(labels, first.Concat(second));
             Assert.Single(PrinterJobs().Except(before));
         }
 

@@ -23,11 +23,11 @@ namespace TurbineLabeler.Extensions
         }
 
         /// <summary>
-        /// Reads a child element's text; the parameter names an element, not an attribute.
+        /// Reads a child element's text.
         /// </summary>
-        public static T ElementValue<T>(this XElement element, string attributeName)
+        public static T ElementValue<T>(this XElement element, string elementName)
         {
-            var output = element.Element(attributeName);
+            var output = element.Element(elementName);
 
             return output == null
                 ? Converts.To<T>(string.Empty)

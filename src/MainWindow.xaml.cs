@@ -512,14 +512,14 @@ namespace TurbineLabeler
         // server returned.
         private void ProcessPressScan(string job_barcode, string batch_barcode)
         {
-            Interfaces.ILabelService _service = new Services.LabelService();
+            Interfaces.ILabelService service = new Services.LabelService();
 
             // Confirm the scan with Turbine and fetch the label to print in one call. A
             // failed request is treated as no answer.
             Models.PressScanResponse response = null;
             try
             {
-                response = _service.PressScan(job_barcode, batch_barcode, this.OperatorId);
+                response = service.PressScan(job_barcode, batch_barcode, this.OperatorId);
             }
             catch (Exception ex)
             {
@@ -550,9 +550,9 @@ namespace TurbineLabeler
                     // reached from a background task or the scanner's event.
                     this.Dispatcher.Invoke(() =>
                     {
-                        Services.LabelPrintService _labeler = new Services.LabelPrintService();
+                        Services.LabelPrintService labeler = new Services.LabelPrintService();
 
-                        _labeler.Enqueue(new List<Models.TurbineLabel> {
+                        labeler.Enqueue(new List<Models.TurbineLabel> {
                             new Models.TurbineLabel {
                                 LabelId = response.label.id,
                                 LabelType = response.label.label_type,
@@ -567,7 +567,7 @@ namespace TurbineLabeler
                                 LabelDescription9 = response.label.label_description9
                             }
                         });
-                        _labeler.Print();
+                        labeler.Print();
 
                         this.DisplayStatusMessage(string.Format("Job {0} confirmed. Printing label {1}.", job_barcode, response.label.id));
                     });
@@ -680,21 +680,21 @@ namespace TurbineLabeler
                 WorkerReportsProgress = false
             };
 
-            Interfaces.ILabelService _service = new Services.LabelService();
-            Interfaces.ILabelPrintService _labeler = new Services.LabelPrintService();
+            Interfaces.ILabelService service = new Services.LabelService();
+            Interfaces.ILabelPrintService labeler = new Services.LabelPrintService();
 
             _log.DebugFormat("Running print labels.");
 
-            bg_worker.RunWorkerCompleted += delegate (object obj, RunWorkerCompletedEventArgs ej)
+            bg_worker.RunWorkerCompleted += delegate (object obj, RunWorkerCompletedEventArgs e)
             {
                 // pull task finished
                 _log.DebugFormat("End pulling open jobs");
 
                 // Labels are enqueued and then marked updated only on a successful result. A null
                 // result shows an error instead.
-                if (!ej.Cancelled && ej.Error is null)
+                if (!e.Cancelled && e.Error is null)
                 {
-                    List<Models.TurbineLabel> labels_to_print = ej.Result as List<Models.TurbineLabel>;
+                    List<Models.TurbineLabel> labels_to_print = e.Result as List<Models.TurbineLabel>;
 
                     if (labels_to_print != null)
                     {
@@ -703,8 +703,8 @@ namespace TurbineLabeler
                         DisplayStatusMessage(string.Format("Found {0} labels to send to printer of {1} type. Please verify the count and mark as labeled.", labels_to_print.Count, label_type_field));
 
 
-                        _labeler.Enqueue(labels_to_print);
-                        _service.UpdateLabels(labels_to_print, label_type_field, OperatorId);
+                        labeler.Enqueue(labels_to_print);
+                        service.UpdateLabels(labels_to_print, label_type_field, OperatorId);
                     }
                     else
                     {
@@ -712,7 +712,7 @@ namespace TurbineLabeler
                     }
                 }
 
-                if (ej.Error != null)
+                if (e.Error != null)
                 {
                     _log.DebugFormat("Error while retrieving labels to print.");
                 }
@@ -721,17 +721,17 @@ namespace TurbineLabeler
                 _log.DebugFormat("Poll no longer running.");
 
                 // Print runs whether or not labels were enqueued, including after an error.
-                _labeler.Print();
+                labeler.Print();
             };
 
             // application background task
-            bg_worker.DoWork += delegate (object obj, DoWorkEventArgs ej)
+            bg_worker.DoWork += delegate (object obj, DoWorkEventArgs e)
             {
                 _log.DebugFormat("Start pulling open labels.");
                 _log.DebugFormat("Start pulling open labels for {0} {1}", label_type_field, label_id_field);
 
                 // pull the open labels for the selected type
-                ej.Result = _service.GetOpenLabels(label_id_field, label_type_field, OperatorId);
+                e.Result = service.GetOpenLabels(label_id_field, label_type_field, OperatorId);
             };
 
             // run async task

@@ -43,11 +43,11 @@ namespace TurbineLabeler.Services {
 
         // Uses the BackgroundWorker pattern to print/spool the labels
         public void Print() {
-            System.ComponentModel.BackgroundWorker _backgroundWorker;
+            BackgroundWorker backgroundWorker;
 
-            _backgroundWorker = new System.ComponentModel.BackgroundWorker();
-            _backgroundWorker.WorkerSupportsCancellation = false;
-            _backgroundWorker.WorkerReportsProgress = false;
+            backgroundWorker = new BackgroundWorker();
+            backgroundWorker.WorkerSupportsCancellation = false;
+            backgroundWorker.WorkerReportsProgress = false;
 
             _log.DebugFormat("Starting the print process, loading the print configuration");
             // Load the printing configuration XML with the templates and printers
@@ -57,19 +57,19 @@ namespace TurbineLabeler.Services {
             List<TurbineLabel> batch = new List<TurbineLabel>();
 
             // Once the label has been spooled, handle how the spooling went if needed
-            _backgroundWorker.RunWorkerCompleted += (object obj, RunWorkerCompletedEventArgs ej) => {
+            backgroundWorker.RunWorkerCompleted += (object obj, RunWorkerCompletedEventArgs e) => {
                 // Labels leave the pending list when a run takes them, so a second Print does not
                 // print them again; a failed run puts them back, so they are retried by the next Print.
-                if (ej.Cancelled == false && ej.Error == null) {
-                    List<TurbineLabel> printed = ej.Result as List<TurbineLabel>;
+                if (e.Cancelled == false && e.Error == null) {
+                    List<TurbineLabel> printed = e.Result as List<TurbineLabel>;
                     OnLabeled(new LabeledEventArgs() { Labels = printed });
                     foreach (TurbineLabel label in printed) {
                         _log.DebugFormat("Labels printed for '{0}'", label.LabelId);
                     }
                 }
 
-                if(ej.Error != null) {
-                    _log.ErrorFormat("Error while printing jobs: {0}", ej.Error);
+                if(e.Error != null) {
+                    _log.ErrorFormat("Error while printing jobs: {0}", e.Error);
                     lock (_pending) {
                         _pending.InsertRange(0, batch);
                     }
@@ -77,7 +77,7 @@ namespace TurbineLabeler.Services {
             };
 
             // Once the background worker has started, spool the next label
-            _backgroundWorker.DoWork += (object obj, DoWorkEventArgs ej) => {
+            backgroundWorker.DoWork += (object obj, DoWorkEventArgs e) => {
                 // The pending labels are taken as this run's batch, so the list can change while it prints.
                 lock (_pending) {
                     batch.AddRange(_pending);
@@ -105,10 +105,10 @@ namespace TurbineLabeler.Services {
                 }
                 
                 // Pass the spooled label to the result
-                ej.Result = batch;
+                e.Result = batch;
             };
             // Start the background worker
-            _backgroundWorker.RunWorkerAsync();
+            backgroundWorker.RunWorkerAsync();
         }
 
         // Select the template that the current print job is looking for

@@ -97,19 +97,19 @@ namespace TurbineLabeler.Services
         
             _log.DebugFormat(String.Format("ID: {0}, Label Type: {1}, Employee ID: {2}", id, label_type, employee_id));
             // Build the API path using the label type passed
-            string _path = GetLabelApiPath(label_type);
+            string path = GetLabelApiPath(label_type);
 
             var client = new RestClient(ConfigurationService.BaseApiEndpoint);
 
             _log.DebugFormat("API call GET for labels");
-            Console.WriteLine("Path to label api: {0}", _path);
+            Console.WriteLine("Path to label api: {0}", path);
 
-            var request = new RestRequest(_path, Method.GET);
+            var request = new RestRequest(path, Method.GET);
             if (!string.IsNullOrWhiteSpace(id))
             {
                 // With an id the request targets the single resource path but still expects a list
                 // in the response.
-                request = new RestRequest(_path + "/" + id, Method.GET);
+                request = new RestRequest(path + "/" + id, Method.GET);
                 request.AddUrlSegment("id", id);
             }
             request.AddQueryParameter("employee_id", employee_id.ToString());
@@ -150,13 +150,13 @@ namespace TurbineLabeler.Services
             foreach (TurbineLabel label in labels) {
                 // Only do job updates
                 if (formattedLabelType == "jobs") {
-                    string _path = GetLabelApiPath(label_type);
+                    string path = GetLabelApiPath(label_type);
                     var client = new RestClient(ConfigurationService.BaseApiEndpoint);
 
                     _log.DebugFormat("API call PUT for labels");
-                    Console.WriteLine("Path to label api: {0}", _path);
+                    Console.WriteLine("Path to label api: {0}", path);
 
-                    var request = new RestRequest(_path + "/" + label.LabelId, Method.PUT );
+                    var request = new RestRequest(path + "/" + label.LabelId, Method.PUT );
                     request.AddUrlSegment("id", label.LabelId);
                     request.AddQueryParameter("employee_id", employee_id.ToString());
                     request.AddHeader("Authorization", string.Format("Token token={0}", ConfigurationService.MachineToken));
@@ -195,13 +195,13 @@ namespace TurbineLabeler.Services
         }
 
         public TurbineLabel GetLabel(string id, string label_type, int employee_id) {
-            string _path = GetLabelApiPath(label_type);
+            string path = GetLabelApiPath(label_type);
             var client = new RestClient(ConfigurationService.BaseApiEndpoint);
 
             _log.DebugFormat("API call GET for labels");
-            Console.WriteLine("Path to label api: {0}", _path);
+            Console.WriteLine("Path to label api: {0}", path);
 
-            var request = new RestRequest(_path + "/" + id, Method.GET);
+            var request = new RestRequest(path + "/" + id, Method.GET);
             request.AddUrlSegment("id", id);
             request.AddQueryParameter("employee_id", employee_id.ToString());
             request.AddHeader("Authorization", string.Format("Token token={0}", ConfigurationService.MachineToken));

@@ -51,8 +51,7 @@ namespace TurbineLabeler
 
         private Version GetRunningVersion()
         {
-            Version applicationVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            return applicationVersion;
+            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
         }
         
         private void StartApp()
@@ -99,11 +98,11 @@ namespace TurbineLabeler
             // A value of 0 or less disables polling. Convert throws if the setting isn't numeric.
             int poll_interval = Convert.ToInt32(Services.ConfigurationService.PollInterval);
 
-            _log.DebugFormat(string.Format("Poll Timer Started: {0}", poll_interval));
+            _log.DebugFormat("Poll Timer Started: {0}", poll_interval);
 
             if (poll_interval > 0)
             {
-                _log.DebugFormat(string.Format("Poll Starting as it is set to: {0}", poll_interval));
+                _log.DebugFormat("Poll Starting as it is set to: {0}", poll_interval);
                 // The interval is in milliseconds, so 5000 polls every five seconds.
                 this.PollTimer = new System.Timers.Timer(poll_interval);
                 // Hook up the Elapsed event for the timer. 
@@ -371,7 +370,7 @@ namespace TurbineLabeler
         {
             var client = new RestSharp.RestClient(string.Format("{0}{1}", Services.ConfigurationService.BaseApiEndpoint, Services.ConfigurationService.AuthenticationPath));
 
-            RestSharp.RestRequest api_client_request = this.GenerateApiRequest(string.Format("status/machine"), RestSharp.Method.GET);
+            RestSharp.RestRequest api_client_request = this.GenerateApiRequest("status/machine", RestSharp.Method.GET);
 
             RestSharp.IRestResponse<Models.MachineStatus> response = client.Execute<Models.MachineStatus>(api_client_request);
 
@@ -396,7 +395,7 @@ namespace TurbineLabeler
             {
                 var client = new RestSharp.RestClient(string.Format("{0}{1}", Services.ConfigurationService.BaseApiEndpoint, Services.ConfigurationService.AuthenticationPath));
 
-                var api_client_request = new RestSharp.RestRequest(string.Format("employees/login"), RestSharp.Method.POST);
+                var api_client_request = new RestSharp.RestRequest("employees/login", RestSharp.Method.POST);
                 api_client_request.AddHeader("Authorization", string.Format("Token token={0}", ApiKey));
                 api_client_request.AddParameter("access_pin", access_pin);
 
@@ -644,7 +643,7 @@ namespace TurbineLabeler
         #region "Timer Functions"
         private void CheckForLabels(object source, ElapsedEventArgs e)
         {
-            _log.DebugFormat(string.Format("Poll elapsed, calling print labels. Poll already running?: {0}", PollRunning));
+            _log.DebugFormat("Poll elapsed, calling print labels. Poll already running?: {0}", PollRunning);
 
             string label_type = "Jobs";
 
@@ -708,7 +707,7 @@ namespace TurbineLabeler
                     }
                     else
                     {
-                        DisplayStatusMessage(string.Format("Error retrieving labels."));
+                        DisplayStatusMessage("Error retrieving labels.");
                     }
                 }
 

@@ -256,7 +256,7 @@ namespace TurbineLabeler.Services
 
         private void Results_SimpleResultDropped(object sender, SimpleResult e)
         {
-            _log.DebugFormat("Partial result dropped: {0}, id={1}", e.Id.Type.ToString(), e.Id.Id);
+            _log.DebugFormat("Partial result dropped: {0}, id={1}", e.Id.Type, e.Id.Id);
         }
 
         private string GetReadStringFromResultXml(string resultXml)

@@ -37,7 +37,7 @@ namespace TurbineLabeler.Services {
                 foreach(TurbineLabel label in labels) {
                     _pending.Add(label);
                 }
-                _log.DebugFormat("Enqueuing labels to print. Pending label count: {0}", _pending.Count());
+                _log.DebugFormat("Enqueuing labels to print. Pending label count: {0}", _pending.Count);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using TurbineLabeler.Models;
 using TurbineLabeler.Interfaces;
 using System.IO;
@@ -31,62 +32,62 @@ namespace TurbineLabeler.Services
             Console.WriteLine("Formatted label type: {0}", labelTypeString);
             // Batch
             if (labelTypeString == "batches") {
-                return String.Format("{0}", ConfigurationService.BatchLabelPath);
+                return ConfigurationService.BatchLabelPath;
             }
             // Batch Stock
             if (labelTypeString == "batch_stock_labels") {
-                return String.Format("{0}", ConfigurationService.BatchStockLabelPath);
+                return ConfigurationService.BatchStockLabelPath;
             }
             // Cart
             if (labelTypeString == "carts") {
-                return String.Format("{0}", ConfigurationService.CartLabelPath);
+                return ConfigurationService.CartLabelPath;
             }
             // Custom Tag Bin
             if (labelTypeString == "custom_tag_bins") {
-                return String.Format("{0}", ConfigurationService.CustomTagBinPath);
+                return ConfigurationService.CustomTagBinPath;
             }
             // Insert Bin
             if (labelTypeString == "insert_bins") {
-                return String.Format("{0}", ConfigurationService.InsertBinPath);
+                return ConfigurationService.InsertBinPath;
             }
             // Inventory Bin
             if (labelTypeString == "inventory_bins") {
-                return String.Format("{0}", ConfigurationService.InventoryBinPath);
+                return ConfigurationService.InventoryBinPath;
             }
             // Job
             if (labelTypeString == "jobs") {
-                return String.Format("{0}", ConfigurationService.JobLabelPath);
+                return ConfigurationService.JobLabelPath;
             }
             // Match Bin
             if (labelTypeString == "match_bins") {
-                return String.Format("{0}", ConfigurationService.MatchBinPath);
+                return ConfigurationService.MatchBinPath;
             }
             // Production Bin
             if (labelTypeString == "production_bins") {
-                return String.Format("{0}", ConfigurationService.ProductionBinPath);
+                return ConfigurationService.ProductionBinPath;
             }
             // Single stock - OEM
             if (labelTypeString == "stock_labels___singles") {
-                return String.Format("{0}", ConfigurationService.StockLabelPath);
+                return ConfigurationService.StockLabelPath;
             }
             // Case stock
             if (labelTypeString == "stock_labels___cases") {
-                return String.Format("{0}", ConfigurationService.CaseStockLabelPath);
+                return ConfigurationService.CaseStockLabelPath;
             }
             // Order stock - OEM
             if (labelTypeString == "stock_labels___orders") {
-                return String.Format("{0}", ConfigurationService.OrderStockLabelPath);
+                return ConfigurationService.OrderStockLabelPath;
             }
             // Vendor Batch stock
             if (labelTypeString == "stock_labels___vendor") {
-                return String.Format("{0}", ConfigurationService.VendorBatchLabelPath);
+                return ConfigurationService.VendorBatchLabelPath;
             }
             // Custom Handling
             if (labelTypeString == "custom_handling") {
-                return String.Format("{0}", ConfigurationService.CustomHandlingPath);
+                return ConfigurationService.CustomHandlingPath;
             }
             // Stock Label is the default
-            return String.Format("{0}", ConfigurationService.StockLabelPath);
+            return ConfigurationService.StockLabelPath;
         }
 
         /// <summary>
@@ -95,7 +96,7 @@ namespace TurbineLabeler.Services
         /// </summary>
         public List<TurbineLabel> GetOpenLabels(string id, string label_type, int employee_id) {
         
-            _log.DebugFormat(String.Format("ID: {0}, Label Type: {1}, Employee ID: {2}", id, label_type, employee_id));
+            _log.DebugFormat("ID: {0}, Label Type: {1}, Employee ID: {2}", id, label_type, employee_id);
             // Build the API path using the label type passed
             string path = GetLabelApiPath(label_type);
 
@@ -121,7 +122,7 @@ namespace TurbineLabeler.Services
             _log.DebugFormat("API call results: '{0}'", response.Content);
             _log.DebugFormat("API status: '{0}'", response.StatusCode);
 
-            if (response.Data == null || response.StatusCode.ToString() != "OK") {
+            if (response.Data == null || response.StatusCode != HttpStatusCode.OK) {
                 return null;
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
-using System.Reflection;
 using ZXing;
 
 namespace TurbineLabeler.Models

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TurbineLabeler.Models;
 using TurbineLabeler.Interfaces;
-using System.Drawing.Printing;
-using ZXing;
-using ZXing.Common;
 using System.ComponentModel;
 using log4net;
 

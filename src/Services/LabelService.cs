@@ -4,11 +4,8 @@ using System.Linq;
 using System.Net;
 using TurbineLabeler.Models;
 using TurbineLabeler.Interfaces;
-using System.IO;
 using RestSharp;
-using TurbineLabeler.Services;
 using log4net;
-using System.IO.Ports;
 
 namespace TurbineLabeler.Services
 {
